@@ -37,7 +37,7 @@ namespace GallaTor.Data.SqlServer {
         }
         
         /// <summary>
-        ///   Recherche une chaîne localisée semblable à La définition du module &apos;{Nom}&apos; comporte des incohérences, veuillez le recompiler manuellement et relancer le traitement. Par sécurité, ce module est ignoré cette fois-ci..
+        ///   Recherche une chaîne localisée semblable à -- Commande générée par le programme de mise à jour de la base de données..
         /// </summary>
         internal static string BaseSqlServerDapperUpdater_EnqueueWithInfo_CreatorMessage {
             get {

@@ -223,14 +223,15 @@ public sealed class SqlServerConnectionString : DbConnectionString
                     case "Server":
                     case "Data Source":
                         // "host\\inst" gives Server "host" and Instance "inst". With more than one
-                        // backslash the instance is dropped. A port written as "host,1500" stays
-                        // inside the server name.
+                        // backslash the instance is dropped. A port written as "host,1500" is
+                        // split off the server name.
                         var sServeur2 = sValue.Split("\\".ToCharArray());
+                        var hostAndPort = sServeur2[0].Split(',');
 
-                        settings.Server = sServeur2[0];
-                        // The port is always reset to 1433 here, because the builder then writes
+                        settings.Server = hostAndPort[0];
+                        // Without a port, 1433 is used, and the builder then writes
                         // "Server=host,1433" explicitly.
-                        settings.Port = 1433;
+                        settings.Port = hostAndPort.Length == 2 ? int.Parse(hostAndPort[1], CultureInfo.InvariantCulture) : 1433;
                         settings.Instance = sServeur2.Length == 2 ? sServeur2[1] : string.Empty;
 
                         break;

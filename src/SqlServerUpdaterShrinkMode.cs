@@ -1,5 +1,3 @@
-using GallaTor.Core;
-
 namespace GallaTor.Data.SqlServer;
 
 /// <summary>

@@ -1,0 +1,2 @@
+// Stand-in for SQL Server (placeholder, replaced by the TDS server).
+Console.WriteLine("stand-in");
