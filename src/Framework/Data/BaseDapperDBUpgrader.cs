@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 
 using Dapper;
 
@@ -22,6 +23,15 @@ public abstract class BaseDapperDBUpgrader<TWorker, TUpdater, U>
 	where TUpdater : BaseDapperUpdater
 	where U : BaseQueryBulkCopyParams
 {
+	/// <summary>
+	/// Relecture des paramètres de BulkCopy mis en file : une correspondance de colonnes désignée
+	/// par son nom s'écrit avec un ordinal à -1, qui n'est pas relu.
+	/// </summary>
+	private static readonly JsonSerializerOptions BulkCopyJsonOptions = new()
+	{
+		TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { SkipUnsetOrdinals } },
+	};
+
 	private readonly IServiceProvider _services;
 	private readonly int _defaultTimeOut;
 	private readonly VersionDbDictionary _versions;
@@ -120,7 +130,22 @@ public abstract class BaseDapperDBUpgrader<TWorker, TUpdater, U>
 
 	private bool RunBulkCopy(string json)
 	{
-		U bulkParams = JsonSerializer.Deserialize<U>(json) ?? throw new InvalidOperationException("Les paramètres du BulkCopy sont vides.");
+		U bulkParams = JsonSerializer.Deserialize<U>(json, BulkCopyJsonOptions) ?? throw new InvalidOperationException("Les paramètres du BulkCopy sont vides.");
 		return DB!.BulkCopy(bulkParams) >= 0;
+	}
+
+	private static void SkipUnsetOrdinals(JsonTypeInfo typeInfo)
+	{
+		foreach (JsonPropertyInfo property in typeInfo.Properties.Where(p => p.PropertyType == typeof(int) && p.Name.EndsWith("Ordinal", StringComparison.Ordinal) && p.Set is not null))
+		{
+			Action<object, object?> set = property.Set!;
+			property.Set = (target, value) =>
+			{
+				if (value is int ordinal && ordinal >= 0)
+				{
+					set(target, value);
+				}
+			};
+		}
 	}
 }

@@ -20,5 +20,9 @@ public sealed class TickProgress
 	/// <summary>
 	/// Compte un pas de progression.
 	/// </summary>
-	public void Report() => Ticked?.Invoke(this, Interlocked.Increment(ref _ticks));
+	public void Report()
+	{
+		long ticks = Interlocked.Increment(ref _ticks);
+		Ticked?.Invoke(this, ticks);
+	}
 }
