@@ -113,8 +113,8 @@ public sealed partial class Session : IDisposable
 	private IReadOnlyList<KeyValuePair<string, object?>> _params = [];
 	private SqlServerError? _udfError;
 	private HashSet<string>? _schemas;
-	private string _language = "", _dateFormat = "", _isolation = "";
-	private int _depth, _dateFirst, _textSize, _lockTimeout;
+	private string _language = "", _dateFormat = "";
+	private int _depth;
 	private bool _atomic, _noCount, _fmtOnly, _keepIdentity;
 	private List<string> _flags = [];
 
@@ -122,7 +122,7 @@ public sealed partial class Session : IDisposable
 	{
 		_engine = engine;
 		Defaults();
-		Open(database, 4060);
+		Open(database);
 	}
 
 	public string Database { get; private set; } = "";
@@ -244,30 +244,24 @@ public sealed partial class Session : IDisposable
 
 	private void Defaults()
 	{
-		(_language, _dateFormat, _isolation) = (_engine.Language, _engine.DateFormat, "read committed");
-		(_dateFirst, _textSize, _lockTimeout, _noCount, _fmtOnly) = (_language.Equals("us_english", Ci) ? 7 : 1, int.MaxValue, -1, false, false);
+		(_language, _dateFormat, _noCount, _fmtOnly) = (_engine.Language, _engine.DateFormat, false, false);
 		_flags = ["quoted_identifier", "arithabort", "ansi_null_dflt_on", "ansi_warnings", "ansi_padding", "ansi_nulls", "concat_null_yields_null"];
 	}
 
-	private void Open(string database, int error)
+	private void Open(string database)
 	{
-		string name = _engine.Find(database) ?? throw (error == 4060
-			? new SqlServerError(4060, $"Cannot open database \"{database}\" requested by the login. The login failed.", 1, 11)
-			: new SqlServerError(911, $"Database '{database}' does not exist. Make sure that the name is entered correctly."));
-		SqliteConnection c = _engine.Open(name);
+		string name = _engine.Find(database) ?? throw new SqlServerError(4060, $"Cannot open database \"{database}\" requested by the login. The login failed.", 1, 11);
+		_cnx = _engine.Open(name);
 		try
 		{
-			Init(c, name.Equals("master", Ci));
-			Setup(c, name);
+			Init(_cnx, name.Equals("master", Ci));
+			Setup(_cnx, Database = name);
 		}
 		catch
 		{
-			c.Dispose();
+			_cnx.Dispose();
 			throw;
 		}
-
-		_cnx?.Dispose();
-		(_cnx, Database) = (c, name);
 	}
 
 	/// <summary>Runs f as one statement: all or nothing, inside the session's transaction when one is open.</summary>

@@ -168,12 +168,7 @@ public sealed partial class Session
 
 				break;
 			case ("USE", _):
-				string db = Unq(s[3..].Trim());
-				if (!db.Equals(Database, Ci))
-				{
-					Open(_tx is null ? db : throw new SqlServerError(50000, "The stand-in cannot change database inside a transaction."), 911);
-				}
-
+				_ = Unq(s[3..].Trim()).Equals(Database, Ci) ? 0 : throw new SqlServerError(50000, "The stand-in keeps each session on the database of its login.");
 				break;
 			default:
 				throw w[0] == "DECLARE" ? new SqlServerError(50000, "The stand-in does not run T-SQL variables.") : Syntax(w[0]);
@@ -224,14 +219,7 @@ public sealed partial class Session
 				_dateFormat = vl is "mdy" or "dmy" or "ymd" or "ydm" or "myd" or "dym" ? vl : throw new SqlServerError(2741, $"SET DATEFORMAT date order '{v}' is invalid.");
 				break;
 			case "language":
-				(_language, _dateFormat, _dateFirst) = vl is "us_english" or "english" ? (v, "mdy", 7) : (v, "dmy", 1);
-				break;
-			case "datefirst" or "textsize" or "lock_timeout":
-				int n = int.Parse(vl, Inv);
-				(_dateFirst, _textSize, _lockTimeout) = o == "datefirst" ? (n, _textSize, _lockTimeout) : o == "textsize" ? (_dateFirst, n < 0 ? int.MaxValue : n, _lockTimeout) : (_dateFirst, _textSize, n);
-				break;
-			case "transaction":
-				_isolation = Regex.Replace(vl, @"^isolation\s+level\s+", "");
+				(_language, _dateFormat) = (v, vl is "us_english" or "english" ? "mdy" : "dmy");
 				break;
 			case "identity_insert":
 				TableOr(Regex.Replace(v, @"\s+(ON|OFF)$", "", RegexOptions.IgnoreCase), 1088);
@@ -254,8 +242,8 @@ public sealed partial class Session
 			case "USEROPTIONS":
 				ResultSet rs = new();
 				rs.Columns.AddRange([new("Set Option", SqlColumnType.NVarChar, false, 128), new("Value", SqlColumnType.NVarChar, false, 128)]);
-				rs.Rows.AddRange(new (string, object)[] { ("textsize", _textSize), ("language", _language), ("dateformat", _dateFormat), ("datefirst", _dateFirst), ("lock_timeout", _lockTimeout) }
-					.Concat(_flags.Select(f => (f, (object)"SET"))).Append(("isolation level", _isolation)).Select(x => new object?[] { x.Item1, Convert.ToString(x.Item2, Inv) }));
+				rs.Rows.AddRange(new[] { ("textsize", "2147483647"), ("language", _language), ("dateformat", _dateFormat), ("datefirst", _dateFormat == "mdy" ? "7" : "1"), ("lock_timeout", "-1") }
+					.Concat(_flags.Select(f => (f, "SET"))).Append(("isolation level", "read committed")).Select(x => new object?[] { x.Item1, x.Item2 }));
 				outs.Add(new(rs, rs.Rows.Count));
 				break;
 			case "SHRINKDATABASE" when arg is "" or "0" || arg.Equals(Database, Ci):
@@ -310,7 +298,7 @@ public sealed partial class Session
 
 	// ---- T-SQL → SQLite rewrite -----------------------------------------------------------
 
-	/// <summary>Rewrites a T-SQL statement or expression for SQLite: names, N'…', 0x…, TOP, OFFSET/FETCH, @@globals, ISNULL.</summary>
+	/// <summary>Rewrites a T-SQL statement or expression for SQLite: names, N'…', 0x…, TOP, @@globals, ISNULL.</summary>
 	private string Sql(string s)
 	{
 		List<Tok> t = Lex(s, true);
@@ -350,8 +338,7 @@ public sealed partial class Session
 			o[e < sig.Count ? sig[e] : ^1] = e < sig.Count ? $" LIMIT {val} {o[sig[e]]}" : $"{o[^1]} LIMIT {val}";
 		}
 
-		string r = Regex.Replace(string.Concat(o), @"\bWITH\s*\(\s*NOLOCK\s*\)", "", RegexOptions.IgnoreCase);
-		return Regex.Replace(r, @"\bOFFSET\s+(\S+)\s+ROWS?\s+FETCH\s+(?:NEXT|FIRST)\s+(\S+)\s+ROWS?\s+ONLY", "LIMIT $2 OFFSET $1", RegexOptions.IgnoreCase);
+		return string.Concat(o);
 	}
 
 	private string Global(string g) => g switch
@@ -359,11 +346,7 @@ public sealed partial class Session
 		"TRANCOUNT" => _tx is null ? "0" : Math.Max(1, _depth).ToString(Inv),
 		"ROWCOUNT" => "changes()",
 		"IDENTITY" => "last_insert_rowid()",
-		"SPID" => "51",
-		"ERROR" => "0",
-		"SERVERNAME" => "'STANDIN'",
 		"VERSION" => $"'Microsoft SQL Server stand-in (SQLite {SQLitePCL.raw.sqlite3_libversion().utf8_to_string()})'",
-		"LANGUAGE" => "'" + _language.Replace("'", "''") + "'",
 		_ => throw new SqlServerError(137, $"Must declare the scalar variable \"@@{g}\"."),
 	};
 

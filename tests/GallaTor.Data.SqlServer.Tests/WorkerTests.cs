@@ -111,8 +111,10 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 
 		own.Dispose();
 
+		// The broken connection may fail one command; after that, only new opens are tried.
 		await Assert.ThrowsAnyAsync<Exception>(() => worker.QueryAsync("SELECT 1;"));
-		Assert.True(app.Logs.Has(LogLevel.Warning, "a été vidé"));
+		await Assert.ThrowsAnyAsync<SqlException>(() => worker.QueryAsync("SELECT 1;"));
+		Assert.True(app.Logs.Has(LogLevel.Warning, "(tentative 3 sur 3)"));
 	}
 
 	[Fact]
