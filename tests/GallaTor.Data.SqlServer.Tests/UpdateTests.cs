@@ -199,5 +199,8 @@ public class UpdateTests(StandIn server) : IClassFixture<StandIn>
 
 		Assert.True(new ShopUpgrader(id, _app.Services, versions).Upgrade());
 		Assert.Equal(before + 2, Updates());
+
+		// A database the application doesn't know can't be upgraded.
+		Assert.False(new ShopUpgrader(new DBId("unknown"), _app.Services, versions).Upgrade());
 	}
 }
