@@ -27,7 +27,6 @@ public abstract class BaseDapperUpdater
 		ArgumentNullException.ThrowIfNull(serviceProvider);
 
 		DbUid = dbUid;
-		Services = serviceProvider;
 		_logger = serviceProvider.GetService<ILoggerFactory>()?.CreateLogger(GetType()) ?? NullLogger.Instance;
 	}
 
@@ -35,11 +34,6 @@ public abstract class BaseDapperUpdater
 	/// Identifiant de la base de données.
 	/// </summary>
 	public DBId DbUid { get; }
-
-	/// <summary>
-	/// Fournisseur de services.
-	/// </summary>
-	protected IServiceProvider Services { get; }
 
 	/// <summary>
 	/// Worker de la base, fourni par l'upgrader.

@@ -77,13 +77,7 @@ public abstract class DbConnectionString : IDbConnectionString
 	/// <param name="settings">Paramètres de connexion.</param>
 	protected DbConnectionString(IDbSettings settings)
 	{
-		DatabaseType = settings?.DatabaseType ?? DatabaseType.None;
 	}
-
-	/// <summary>
-	/// Type de la base de données.
-	/// </summary>
-	public DatabaseType DatabaseType { get; }
 
 	/// <summary>
 	/// Nom du serveur.
