@@ -105,10 +105,10 @@ public abstract class BaseSqlServerDapperUpdater : BaseDapperUpdater
 	/// </remarks>
 	protected override void AddVersionUpdateCommands()
 	{
-		// Local time in the current culture is used, so the stored update date reads differently
-		// depending on the machine's culture settings.
+		// Local time in the invariant culture is used, so the stored update date reads back the
+		// same whatever the machine's culture settings.
 		var currentDateTime = DateTime.Now;
-		var dateUpdate = $"{currentDateTime.ToShortDateString()} {currentDateTime.ToLongTimeString()}";
+		var dateUpdate = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{currentDateTime:d} {currentDateTime:T}");
 
 		// sp_addextendedproperty fails when the property already exists, and
 		// sp_updateextendedproperty fails when it is missing, so the database's version state

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 
 using Dapper;
 
@@ -154,6 +155,24 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 
 		Assert.Equal(new VersionDb(7), worker.DatabaseVersion);
 		Assert.Equal(new DateTime(2026, 12, 14, 10, 20, 30), worker.DatabaseUpdateDate);
+	}
+
+	[Fact]
+	public void J7_UpdateDateWrittenUnderADayFirstCultureIsReadBack()
+	{
+		(DBId id, AppWorker worker) = _app.Database();
+		CultureInfo culture = CultureInfo.CurrentCulture;
+		DateTime before = DateTime.Now.AddSeconds(-1);
+		try
+		{
+			CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+			Assert.True(new ShopUpgrader(id, _app.Services, new VersionDbDictionary { [new VersionDb(1)] = typeof(ShopV1) }).Upgrade());
+			Assert.InRange(worker.DatabaseUpdateDate, before, DateTime.Now);
+		}
+		finally
+		{
+			CultureInfo.CurrentCulture = culture;
+		}
 	}
 
 	[Fact]
