@@ -45,18 +45,11 @@ public abstract class DapperDBWorker
 		ArgumentNullException.ThrowIfNull(cnx);
 		ArgumentNullException.ThrowIfNull(services);
 
-		DatabaseType = databaseType;
 		_cnx = cnx;
 		Services = services;
 		DefaultTimeOut = defaultTimeOut;
-		Schema = schema;
 		_logger = services.GetService<ILoggerFactory>()?.CreateLogger(GetType()) ?? NullLogger.Instance;
 	}
-
-	/// <summary>
-	/// Type de la base de données.
-	/// </summary>
-	public DatabaseType DatabaseType { get; }
 
 	/// <summary>
 	/// Fournisseur de services de l'application.
@@ -67,11 +60,6 @@ public abstract class DapperDBWorker
 	/// Délai par défaut des commandes, en secondes.
 	/// </summary>
 	public int DefaultTimeOut { get; }
-
-	/// <summary>
-	/// Schéma par défaut.
-	/// </summary>
-	public string Schema { get; }
 
 	/// <summary>
 	/// Nom de la base de données.
