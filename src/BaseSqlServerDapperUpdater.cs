@@ -332,7 +332,7 @@ public abstract class BaseSqlServerDapperUpdater : BaseDapperUpdater
 			if (bCheckExistence)
 			{
 				// Only the ADD is guarded; the UPDATE and ALTER COLUMN below always run, whether
-				// or not the column already existed.
+				// or not the column already existed, and the UPDATE fills only null values.
 				chaine = $"IF NOT EXISTS (SELECT * FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_SCHEMA='{tableSchema}' AND TABLE_NAME='{tableName}' AND COLUMN_NAME='{columnName}') "
 						 + System.Environment.NewLine
 						 + "BEGIN"
@@ -349,8 +349,8 @@ public abstract class BaseSqlServerDapperUpdater : BaseDapperUpdater
 			{
 				// The fill value is wrapped in quotes and relies on implicit conversion to the
 				// column type, so "5" works for an int and a formatted date works for a datetime.
-				// Every row is set, not just the rows that are null.
-				Enqueue($"UPDATE {tableSchema}.{tableName} SET {columnName}='{nullFillValue}';");
+				// Only the rows that are null are set, so the values of an existing column stay.
+				Enqueue($"UPDATE {tableSchema}.{tableName} SET {columnName}='{nullFillValue}' WHERE {columnName} IS NULL;");
 			}
 
 			// Ajout de la contrainte non null.
@@ -560,7 +560,7 @@ public abstract class BaseSqlServerDapperUpdater : BaseDapperUpdater
 		var chaine = $"DROP INDEX {indexName} ON {tableSchema}.{tableName};";
 		if (bCheckExistence)
 		{
-			chaine = "IF EXISTS (SELECT * FROM sys.indexes WHERE name='" + indexName + "') "
+			chaine = "IF EXISTS (SELECT * FROM sys.indexes WHERE name='" + indexName + "' AND object_id=OBJECT_ID('" + tableSchema + "." + tableName + "')) "
 					 + System.Environment.NewLine
 					 + "BEGIN"
 					 + System.Environment.NewLine

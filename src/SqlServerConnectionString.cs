@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Globalization;
 using System.Text;
 
@@ -199,92 +200,81 @@ public sealed class SqlServerConnectionString : DbConnectionString
     {
         SqlServerDBSettings settings = new();
 
-        // A plain split on ';' gives a quoted value that contains a semicolon, such as a password,
-        // a wrong value. Empty pieces, such as a trailing ';', are skipped because they have no
-        // '='.
-        var aValues = cnxString.Split(";".ToCharArray());
+        // The standard parser splits the pieces and keeps a quoted value whole, such as a password
+        // holding ';' or '='. Keys come back in lower case, whatever their spelling.
+        DbConnectionStringBuilder parsedValues = new() { ConnectionString = cnxString };
 
-        var maxValues = aValues.Length - 1;
-
-        for (var i = 0; i <= maxValues; i++)
+        foreach (string key in parsedValues.Keys)
         {
-            // Split limited to 2 parts so that a value containing '=' is kept whole, e.g.
-            // "Password=a=b" yields "a=b".
-            var tmpBuffers = aValues[i].Split("=", 2);
+            var sValue = (string)parsedValues[key];
 
-            if (tmpBuffers.Length == 2)
+            // Keys match in any spelling of their case; unknown keys are ignored.
+            switch (key)
             {
-                var sValue = tmpBuffers[1].Trim();
+                case "server":
+                case "data source":
+                    // "host\\inst,1500" gives Server "host", Instance "inst" and Port 1500. With
+                    // more than one backslash the instance is dropped.
+                    var hostAndPort = sValue.Split(',');
+                    var sServeur2 = hostAndPort[0].Split("\\".ToCharArray());
 
-                // Keys match exactly and case-sensitively; other spellings, such as "server" or
-                // "Initial Catalog", are ignored, as are unknown keys.
-                switch (tmpBuffers[0].Trim())
-                {
-                    case "Server":
-                    case "Data Source":
-                        // "host\\inst" gives Server "host" and Instance "inst". With more than one
-                        // backslash the instance is dropped. A port written as "host,1500" is
-                        // split off the server name.
-                        var sServeur2 = sValue.Split("\\".ToCharArray());
-                        var hostAndPort = sServeur2[0].Split(',');
+                    settings.Server = sServeur2[0];
+                    // Without a port, 0 is kept, so the builder writes no port and a named
+                    // instance is found on its own port.
+                    settings.Port = hostAndPort.Length == 2 ? int.Parse(hostAndPort[1], CultureInfo.InvariantCulture) : 0;
+                    settings.Instance = sServeur2.Length == 2 ? sServeur2[1] : string.Empty;
 
-                        settings.Server = hostAndPort[0];
-                        // Without a port, 1433 is used, and the builder then writes
-                        // "Server=host,1433" explicitly.
-                        settings.Port = hostAndPort.Length == 2 ? int.Parse(hostAndPort[1], CultureInfo.InvariantCulture) : 1433;
-                        settings.Instance = sServeur2.Length == 2 ? sServeur2[1] : string.Empty;
+                    break;
 
-                        break;
+                case "database":
+                case "initial catalog":
+                    settings.Database = sValue;
+                    break;
 
-                    case "Database":
-                        settings.Database = sValue;
-                        break;
+                case "trusted_connection":
+                    settings.TrustedConnection = ParseBool(sValue);
+                    break;
 
-                    case "Trusted_Connection":
-                        settings.TrustedConnection = ParseBool(sValue);
-                        break;
+                case "trustservercertificate":
+                    settings.TrustServerCertificate = ParseBool(sValue);
+                    break;
 
-                    case "TrustServerCertificate":
-                        settings.TrustServerCertificate = ParseBool(sValue);
-                        break;
+                case "user":
+                case "user id":
+                    settings.User = sValue;
+                    break;
 
-                    case "User":
-                    case "User ID":
-                        settings.User = sValue;
-                        break;
+                case "password":
+                case "pwd":
+                    settings.Password = sValue;
+                    break;
 
-                    case "Password":
-                    case "Pwd":
-                        settings.Password = sValue;
-                        break;
+                case "attachdbfilename":
+                    settings.AttachDatabaseFileName = sValue;
+                    break;
 
-                    case "AttachDbFilename":
-                        settings.AttachDatabaseFileName = sValue;
-                        break;
+                case "connect timeout":
+                    // int.Parse throws FormatException or OverflowException on a non-numeric
+                    // or out-of-range value, so a malformed timeout makes the whole parse
+                    // fail.
+                    settings.ConnectTimeout = int.Parse(sValue, CultureInfo.InvariantCulture);
+                    break;
 
-                    case "Connect Timeout":
-                        // int.Parse throws FormatException or OverflowException on a non-numeric
-                        // or out-of-range value, so a malformed timeout makes the whole parse
-                        // fail.
-                        settings.ConnectTimeout = int.Parse(sValue, CultureInfo.InvariantCulture);
-                        break;
+                case "pooling":
+                    settings.Pooling = ParseBool(sValue);
+                    break;
 
-                    case "Pooling":
-                        settings.Pooling = ParseBool(sValue);
-                        break;
+                case "max pool size":
+                    settings.MaxPoolSize = int.Parse(sValue, CultureInfo.InvariantCulture);
+                    break;
 
-                    case "Max Pool Size":
-                        settings.MaxPoolSize = int.Parse(sValue, CultureInfo.InvariantCulture);
-                        break;
+                case "load balance timeout":
+                    settings.LoadBalanceTimeout = int.Parse(sValue, CultureInfo.InvariantCulture);
+                    break;
 
-                    case "Load Balance Timeout":
-                        settings.LoadBalanceTimeout = int.Parse(sValue, CultureInfo.InvariantCulture);
-                        break;
-
-                    case "Encrypt":
-                        settings.Encrypt = ParseBool(sValue);
-                        break;
-                }
+                case "encrypt":
+                    settings.Encrypt = ParseBool(sValue);
+                    break;
             }
         }
 
@@ -296,8 +286,8 @@ public sealed class SqlServerConnectionString : DbConnectionString
     /// <inheritdoc />
     protected override string InternalGetConnectionString(bool secured)
     {
-        // AttachDatabaseFileName is not passed here, so it never appears in the generated string,
-        // even when it was parsed.
+        // A file to attach is written after the other settings.
+        var attach = string.IsNullOrEmpty(AttachDatabaseFileName) ? string.Empty : $"AttachDbFilename={AttachDatabaseFileName};";
         return InternalBuildConnectionString(DBServerName,
                                              DBServerPort,
                                              InstanceSqlServer,
@@ -310,7 +300,7 @@ public sealed class SqlServerConnectionString : DbConnectionString
                                              MaxPoolSize,
                                              LoadBalanceTimeout,
                                              Encrypt,
-                                             secured);
+                                             secured) + attach;
     }
 
     /// <summary>
@@ -336,16 +326,16 @@ public sealed class SqlServerConnectionString : DbConnectionString
 
         // Port 0 means no explicit port, so "srv" stays "srv". Otherwise the SQL Server
         // "host,port" form is used, e.g. "srv" and 1433 give "srv,1433".
-        var server = iPort == 0 ? sServeur : $"{sServeur},{iPort}";
+        var port = iPort == 0 ? string.Empty : $",{iPort}";
 
         if (string.IsNullOrEmpty(sInstance))
         {
-            sb.Append(CultureInfo.InvariantCulture, $"Server={server};");
+            sb.Append(CultureInfo.InvariantCulture, $"Server={sServeur}{port};");
         }
         else
         {
-            // The instance goes after the port, e.g. "srv,1433\\SQLEXPRESS".
-            sb.Append(CultureInfo.InvariantCulture, $"Server={server}\\{sInstance};");
+            // The instance goes before the port, e.g. "srv\\SQLEXPRESS,1433".
+            sb.Append(CultureInfo.InvariantCulture, $"Server={sServeur}\\{sInstance}{port};");
         }
 
         sb.Append(CultureInfo.InvariantCulture, $"Database={sDatabase};");
@@ -365,9 +355,11 @@ public sealed class SqlServerConnectionString : DbConnectionString
                 sPwd = "********";
             }
 
-            // Values are written without quoting, so a password containing ';' yields a string
-            // that Parse would split at the wrong place.
-            sb.Append(CultureInfo.InvariantCulture, $"User ID={sUser};Password={sPwd};Trusted_Connection=False;");
+            // A value holding ';', '=', a quote or a space is quoted, so Parse and SqlClient read
+            // it whole.
+            DbConnectionStringBuilder.AppendKeyValuePair(sb, "User ID", sUser);
+            DbConnectionStringBuilder.AppendKeyValuePair(sb, "Password", sPwd);
+            sb.Append(";Trusted_Connection=False;");
         }
 
         // bool interpolates as "True"/"False", which ParseBool must accept for a build-then-parse

@@ -164,9 +164,9 @@ public abstract class SqlServerDapperWorker : DapperDBWorker, IDbDateFormatting
 		SuspendConnectionValidation();
 
 		// Chaine de connexion sur la base 'master'
-		string masterCnxString = cnxString.GetConnectionString().Replace(DatabaseName, "master");
+		string masterCnxString = new SqlConnectionStringBuilder(cnxString.GetConnectionString()) { InitialCatalog = "master" }.ConnectionString;
 		// The secured form is used only for logging, so credentials stay out of the trace.
-		string securedMasterCnxString = cnxString.GetSecuredConnectionStringForLog().Replace(DatabaseName, "master");
+		string securedMasterCnxString = new SqlConnectionStringBuilder(cnxString.GetSecuredConnectionStringForLog()) { InitialCatalog = "master" }.ConnectionString;
 		LogTrace("Chaine de connexion à la base de données 'master' : {masterDBcnxString}", securedMasterCnxString);
 
 		try
@@ -717,10 +717,17 @@ public abstract class SqlServerDapperWorker : DapperDBWorker, IDbDateFormatting
 		// Blocks on the async connection call, because this method runs inside a synchronous
 		// property getter.
 		IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
-		IEnumerable<dynamic> options = dbCnx.Query("DBCC USEROPTIONS;");
-		// The rows are read after the connection is released. This relies on Dapper's default
-		// buffered Query, which has already loaded them.
-		FreeDbConnection(dbCnx);
+		IEnumerable<dynamic> options;
+		try
+		{
+			options = dbCnx.Query("DBCC USEROPTIONS;");
+		}
+		finally
+		{
+			// The rows are read after the connection is released, even when the query fails. This
+			// relies on Dapper's default buffered Query, which has already loaded them.
+			FreeDbConnection(dbCnx);
+		}
 
 		// Reset before filling, so the cache reflects only this load.
 		ServerOptions = [];
@@ -861,8 +868,8 @@ public abstract class SqlServerDapperWorker : DapperDBWorker, IDbDateFormatting
 		SuspendConnectionValidation();
 
 		// Chaine de connexion sur la base 'master'
-		string masterCnxString = cnxString.GetConnectionString().Replace(DatabaseName, "master");
-		string securedMasterCnxString = cnxString.GetSecuredConnectionStringForLog().Replace(DatabaseName, "master");
+		string masterCnxString = new SqlConnectionStringBuilder(cnxString.GetConnectionString()) { InitialCatalog = "master" }.ConnectionString;
+		string securedMasterCnxString = new SqlConnectionStringBuilder(cnxString.GetSecuredConnectionStringForLog()) { InitialCatalog = "master" }.ConnectionString;
 		LogTrace("Chaine de connexion à la base de données 'master' : {masterDBcnxString}", securedMasterCnxString);
 
 		try

@@ -1,6 +1,8 @@
 using GallaTor.Data.Common;
 using GallaTor.Data.SqlServer;
 
+using Microsoft.Data.SqlClient;
+
 namespace GallaTor.Data.SqlServer.Tests;
 
 /// <summary>J1 (connection strings) and J2 (settings).</summary>
@@ -13,7 +15,7 @@ public class ConnectionStringTests
 		Instance = "INST",
 		Database = "Shop",
 		User = "app",
-		Password = "s3cret",
+		Password = "s3;c=ret",
 		TrustServerCertificate = true,
 		ConnectTimeout = 20,
 		Pooling = false,
@@ -31,8 +33,9 @@ public class ConnectionStringTests
 		SqlServerConnectionString parsed = SqlServerConnectionString.Parse(built);
 
 		Assert.Equal(built, parsed.GetConnectionString());
-		Assert.Equal(("srv", 14330, "Shop", "app", "s3cret"), (parsed.DBServerName, parsed.DBServerPort, parsed.DatabaseName, parsed.DBUser, parsed.DBPassword));
-		Assert.Contains(@"Server=srv,14330\INST;", built);
+		Assert.Equal(("srv", 14330, "Shop", "app", "s3;c=ret"), (parsed.DBServerName, parsed.DBServerPort, parsed.DatabaseName, parsed.DBUser, parsed.DBPassword));
+		Assert.Equal("s3;c=ret", new SqlConnectionStringBuilder(built).Password);
+		Assert.Contains(@"Server=srv\INST,14330;", built);
 		Assert.Contains("Pooling=False;Max Pool Size=7;Load Balance Timeout=60;Encrypt=False;", built);
 	}
 
@@ -42,7 +45,7 @@ public class ConnectionStringTests
 		string secured = new SqlServerConnectionString(Settings()).GetSecuredConnectionStringForLog();
 
 		Assert.Contains("User ID=********;Password=********;", secured);
-		Assert.DoesNotContain("s3cret", secured);
+		Assert.DoesNotContain("s3;c=ret", secured);
 		Assert.DoesNotContain("app", secured);
 	}
 
@@ -56,7 +59,7 @@ public class ConnectionStringTests
 
 		Assert.Contains("Trusted_Connection=True;", built);
 		Assert.DoesNotContain("User ID", built);
-		Assert.DoesNotContain("s3cret", built);
+		Assert.DoesNotContain("s3;c=ret", built);
 	}
 
 	[Fact]
@@ -70,6 +73,15 @@ public class ConnectionStringTests
 		Assert.Equal(login, SqlServerConnectionString.Parse(login).GetConnectionString());
 		Assert.Equal(full, SqlServerConnectionString.Parse(full).GetConnectionString());
 		Assert.Contains("Connect Timeout=5;Pooling=True;Max Pool Size=10;Load Balance Timeout=30;Encrypt=True;", full);
+	}
+
+	[Fact]
+	public void ParseReadsOtherKeySpellingsAndKeepsANamedInstanceWithoutPort()
+	{
+		SqlServerConnectionString parsed = SqlServerConnectionString.Parse(@"data source=srv\INST;initial catalog=Shop;user id=app;password=pwd");
+
+		Assert.Equal(("srv", 0, "Shop", "app", "pwd"), (parsed.DBServerName, parsed.DBServerPort, parsed.DatabaseName, parsed.DBUser, parsed.DBPassword));
+		Assert.StartsWith(@"Server=srv\INST;Database=Shop;", parsed.GetConnectionString());
 	}
 
 	[Fact]

@@ -50,10 +50,14 @@ public sealed class ShopV2(DBId dbUid, IServiceProvider serviceProvider) : BaseS
 	}
 }
 
-/// <summary>Version 3: the disabled indexes rebuilt.</summary>
+/// <summary>Version 3: the disabled indexes rebuilt, the existing Country column asked for again.</summary>
 public sealed class ShopV3(DBId dbUid, IServiceProvider serviceProvider) : BaseSqlServerDapperUpdater(dbUid, serviceProvider, DatabaseShrinkMode.None)
 {
-	protected override void EnqueueCommands() => EnqueueTableRebuildAllNonClusteredIndex("dbo", "Items");
+	protected override void EnqueueCommands()
+	{
+		EnqueueTableRebuildAllNonClusteredIndex("dbo", "Items");
+		EnqueueCreateColumn("dbo", "Items", "Country", "nvarchar(2)", true, false, "FR");
+	}
 }
 
 /// <summary>A version whose last command fails, after a table and a bulk copy.</summary>
@@ -114,6 +118,11 @@ public class UpdateTests(StandIn server) : IClassFixture<StandIn>
 		Assert.Equal("FR", worker.ExecuteScalar<string>("SELECT Country FROM dbo.Items WHERE Id = 1;"));
 		Assert.ThrowsAny<SqlException>(() => worker.Execute(new CommandDefinition("INSERT INTO dbo.Items (Id) VALUES (5);")));
 		Assert.True(_app.Logs.Has(LogLevel.Information, "[2/3] : exécution du compatactage du fichier de log"));
+
+		// The column asked for again keeps its values; only nulls would get the fill value.
+		worker.Execute(new CommandDefinition("UPDATE dbo.Items SET Country = 'BE' WHERE Id = 1;"));
+		Assert.True(new ShopUpgrader(id, _app.Services, Versions(typeof(ShopV1), typeof(ShopV2), typeof(ShopV3))).Upgrade());
+		Assert.Equal("BE", worker.ExecuteScalar<string>("SELECT Country FROM dbo.Items WHERE Id = 1;"));
 	}
 
 	[Fact]

@@ -78,6 +78,10 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 		Assert.Equal(1, again.ExecuteScalar<int>("SELECT 1;"));
 		Assert.Equal(1, _app.Logs.Count("a été créée"));
 		Assert.True(_app.Logs.Has(LogLevel.Trace, "a été trouvée"));
+
+		// A name that is also part of another setting, as "Pool" is of "Pooling".
+		(_, AppWorker pool) = _app.Database(tune: s => s.Database = "Pool");
+		Assert.Equal(1, pool.ExecuteScalar<int>("SELECT 1;"));
 	}
 
 	[Fact]
