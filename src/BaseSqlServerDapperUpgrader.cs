@@ -62,7 +62,7 @@ public abstract class BaseSqlServerDapperUpgrader<TWorker, TUpdater>(DBId dbUid,
             // Builds the name as it must appear in the definition, e.g. "dbo" and "GetOrders" give
             // "dbo.GetOrders". A definition written with brackets such as [dbo].[GetOrders] does
             // not contain this text and is rejected.
-            var schemaAndName = schema.Trim() + "." + name.ToString().Trim();
+            var schemaAndName = schema.Trim() + "." + name.Trim();
             var trimmedDefinition = definition.Trim();
 
             switch (type.Trim())

@@ -216,13 +216,13 @@ public sealed class SqlServerConnectionString : DbConnectionString
                     // "host\\inst,1500" gives Server "host", Instance "inst" and Port 1500. With
                     // more than one backslash the instance is dropped.
                     var hostAndPort = sValue.Split(',');
-                    var sServeur2 = hostAndPort[0].Split("\\".ToCharArray());
+                    var serverAndInstance = hostAndPort[0].Split('\\');
 
-                    settings.Server = sServeur2[0];
+                    settings.Server = serverAndInstance[0];
                     // Without a port, 0 is kept, so the builder writes no port and a named
                     // instance is found on its own port.
                     settings.Port = hostAndPort.Length == 2 ? int.Parse(hostAndPort[1], CultureInfo.InvariantCulture) : 0;
-                    settings.Instance = sServeur2.Length == 2 ? sServeur2[1] : string.Empty;
+                    settings.Instance = serverAndInstance.Length == 2 ? serverAndInstance[1] : string.Empty;
 
                     break;
 
@@ -307,7 +307,7 @@ public sealed class SqlServerConnectionString : DbConnectionString
     /// Builds a connection string. The method only creates a string with the specified params.
     /// No reference is made to System.Configuration object.
     /// </summary>
-    /// <param name="sServeur">The database sServeur.</param>
+    /// <param name="sServeur">The database server.</param>
     /// <param name="iPort">The database port.</param>
     /// <param name="sInstance">The db instance in Case of SQL Server 2000 Seul or 2005.</param>
     /// <param name="sDatabase">The database to use.</param>
