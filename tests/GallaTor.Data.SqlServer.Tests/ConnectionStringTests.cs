@@ -5,7 +5,7 @@ using Microsoft.Data.SqlClient;
 
 namespace GallaTor.Data.SqlServer.Tests;
 
-/// <summary>J1 (connection strings) and J2 (settings).</summary>
+/// <summary>Connection strings and settings.</summary>
 public class ConnectionStringTests
 {
 	private static SqlServerDBSettings Settings() => new()

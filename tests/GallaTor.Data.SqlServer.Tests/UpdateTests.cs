@@ -80,7 +80,7 @@ public sealed class Broken(DBId dbUid, IServiceProvider serviceProvider) : BaseS
 public sealed class ShopUpgrader(DBId dbUid, IServiceProvider serviceProvider, VersionDbDictionary versions)
 	: BaseSqlServerDapperUpgrader<AppWorker, BaseSqlServerDapperUpdater>(dbUid, serviceProvider, 30, versions);
 
-/// <summary>J11–J14: updaters and an upgrader of the application against the stand-in.</summary>
+/// <summary>Updaters and an upgrader of the application against the stand-in.</summary>
 public class UpdateTests(StandIn server) : IClassFixture<StandIn>
 {
 	private readonly TestApp _app = new(server);
@@ -99,7 +99,7 @@ public class UpdateTests(StandIn server) : IClassFixture<StandIn>
 	private int Updates() => _app.Logs.Count("Mise à jour de la base");
 
 	[Fact]
-	public void J11_QueuedCommandsRunInOneTransactionThenTheVersionAndCompaction()
+	public void QueuedCommandsRunInOneTransactionThenTheVersionAndCompaction()
 	{
 		(DBId id, AppWorker worker) = _app.Database();
 
@@ -126,7 +126,7 @@ public class UpdateTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public void J11_FailingCommandRollsTheWholeUpdateBack()
+	public void FailingCommandRollsTheWholeUpdateBack()
 	{
 		(DBId id, AppWorker worker) = _app.Database();
 		Assert.True(new ShopUpgrader(id, _app.Services, Versions(typeof(ShopV1))).Upgrade());
@@ -139,7 +139,7 @@ public class UpdateTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public void J11_SqlFormatWritesTSqlLiterals()
+	public void SqlFormatWritesTSqlLiterals()
 	{
 		ShopV1 updater = new(new DBId("none"), _app.Services);
 		CultureInfo culture = CultureInfo.CurrentCulture;
@@ -160,7 +160,7 @@ public class UpdateTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public void J12_BulkCopyEntryRunsInsideTheUpdate()
+	public void BulkCopyEntryRunsInsideTheUpdate()
 	{
 		(DBId id, AppWorker worker) = _app.Database();
 
@@ -172,7 +172,7 @@ public class UpdateTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public void J13_NonClusteredIndexesAreDisabledThenRebuilt()
+	public void NonClusteredIndexesAreDisabledThenRebuilt()
 	{
 		(DBId id, AppWorker worker) = _app.Database();
 		const string disabled = "SELECT COUNT(*) FROM sys.indexes WHERE type_desc = 'NONCLUSTERED' AND is_disabled = 1;";
@@ -188,7 +188,7 @@ public class UpdateTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public void J14_OnlyMissingVersionsRunInOrderThenModulesAreRecompiled()
+	public void OnlyMissingVersionsRunInOrderThenModulesAreRecompiled()
 	{
 		(DBId id, AppWorker worker) = _app.Database();
 		VersionDbDictionary versions = Versions(typeof(ShopV1), typeof(ShopV2));

@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 
 namespace GallaTor.Data.SqlServer.Tests;
 
-/// <summary>J3–J10: a worker of the application against the stand-in.</summary>
+/// <summary>A worker of the application against the stand-in.</summary>
 public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 {
 	private readonly TestApp _app = new(server);
@@ -20,7 +20,7 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 		worker.Execute(new CommandDefinition("CREATE TABLE dbo.Items (Id int NOT NULL PRIMARY KEY, Name nvarchar(50) NULL, Price decimal(10,2) NULL, Added datetime NULL);"));
 
 	[Fact]
-	public void J3_RowsWrittenWithParametersAreReadBack()
+	public void RowsWrittenWithParametersAreReadBack()
 	{
 		(_, AppWorker worker) = _app.Database();
 		CreateItems(worker);
@@ -41,7 +41,7 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public async Task J3_AsyncQueryAndDynamicParametersRefused()
+	public async Task AsyncQueryAndDynamicParametersRefused()
 	{
 		(_, AppWorker worker) = _app.Database();
 		CreateItems(worker);
@@ -63,7 +63,7 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public void J4_MissingDatabaseIsCreatedOnMasterWithTheCollation()
+	public void MissingDatabaseIsCreatedOnMasterWithTheCollation()
 	{
 		(_, AppWorker worker) = _app.Database();
 
@@ -85,7 +85,7 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public async Task J4_ServerErrorDuringTheCheckGivesFalse()
+	public async Task ServerErrorDuringTheCheckGivesFalse()
 	{
 		SqlServerDBSettings settings = server.Settings("bad_" + Guid.NewGuid().ToString("N")[..8]);
 		BadCollationWorker worker = new(new SqlServerConnectionString(settings), _app.Services);
@@ -96,7 +96,7 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public void J5_FailedOpensClearThePoolAndLogEachAttempt()
+	public void FailedOpensClearThePoolAndLogEachAttempt()
 	{
 		(_, AppWorker worker) = _app.Database(tune: s => { s.Port = FreePort(); s.ConnectTimeout = 2; });
 
@@ -107,7 +107,7 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public async Task J5_PooledConnectionOfAServerThatWentAwayIsNotHandedOutAgain()
+	public async Task PooledConnectionOfAServerThatWentAwayIsNotHandedOutAgain()
 	{
 		using StandIn own = new();
 		TestApp app = new(own);
@@ -123,7 +123,7 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public void J6_ServerOptionsAndSqlDatesFollowTheServer()
+	public void ServerOptionsAndSqlDatesFollowTheServer()
 	{
 		foreach (string order in new[] { "mdy", "dmy" })
 		{
@@ -147,7 +147,7 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public void J7_VersionAndUpdateDateAreReadBack()
+	public void VersionAndUpdateDateAreReadBack()
 	{
 		(_, AppWorker worker) = _app.Database();
 
@@ -162,7 +162,7 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public void J7_UpdateDateWrittenUnderADayFirstCultureIsReadBack()
+	public void UpdateDateWrittenUnderADayFirstCultureIsReadBack()
 	{
 		(DBId id, AppWorker worker) = _app.Database();
 		CultureInfo culture = CultureInfo.CurrentCulture;
@@ -180,7 +180,7 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public async Task J8_RowsOfASourceQueryLandWithProgress()
+	public async Task RowsOfASourceQueryLandWithProgress()
 	{
 		(DBId sourceId, AppWorker source) = _app.Database("src");
 		CreateItems(source);
@@ -217,7 +217,7 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public async Task J9_DataTableRowsLandWithMappingsAndAFailureGivesMinusOne()
+	public async Task DataTableRowsLandWithMappingsAndAFailureGivesMinusOne()
 	{
 		(_, AppWorker worker) = _app.Database(tune: s => s.MaxPoolSize = 1);
 		CreateItems(worker);
@@ -249,7 +249,7 @@ public class WorkerTests(StandIn server) : IClassFixture<StandIn>
 	}
 
 	[Fact]
-	public async Task J10_EachShrinkModeRunsItsStepsAndLogsTheFiles()
+	public async Task EachShrinkModeRunsItsStepsAndLogsTheFiles()
 	{
 		(_, AppWorker worker) = _app.Database();
 		CreateItems(worker);
