@@ -61,9 +61,9 @@ public sealed partial class Session
 		["IsTableFunction"] = "IF TF", ["IsPrimaryKey"] = "PK", ["IsConstraint"] = "PK UQ F C D",
 	};
 
-	private sealed record O(long Id, string Type, string? Sql, long Parent);
+	private sealed record SysObject(long Id, string Type, string? Sql, long Parent);
 
-	private sealed record Ix(string? SqlName, string? Sql, bool Disabled, bool Pk, bool Uq);
+	private sealed record SysIndex(string? SqlName, string? Sql, bool Disabled, bool Pk, bool Uq);
 
 	/// <summary>Creates the catalogue tables of a database file that has none yet.</summary>
 	internal static void Init(SqliteConnection c, bool master)
@@ -77,9 +77,9 @@ public sealed partial class Session
 	/// <summary>Functions and temp views of one connection.</summary>
 	private void Setup(SqliteConnection c, string db)
 	{
-		static string L(string s) => "'" + s.Replace("'", "''") + "'";
+		static string Literal(string s) => "'" + s.Replace("'", "''") + "'";
 		string file = _engine.FileOf(db);
-		Run(c, Views.Replace("{db}", L(db)).Replace("{log}", L(db + "_log")).Replace("{path}", L(file)).Replace("{wal}", L(file + "-wal")));
+		Run(c, Views.Replace("{db}", Literal(db)).Replace("{log}", Literal(db + "_log")).Replace("{path}", Literal(file)).Replace("{wal}", Literal(file + "-wal")));
 		c.CreateFunction("getdate", () => DateTime.Now.ToString(Iso, Inv));
 		c.CreateFunction("getutcdate", () => DateTime.UtcNow.ToString(Iso, Inv));
 		c.CreateFunction("newid", () => Guid.NewGuid().ToString().ToUpperInvariant());
@@ -87,9 +87,9 @@ public sealed partial class Session
 		c.CreateFunction("len", (string? s) => s?.TrimEnd(' ').Length);
 		c.CreateFunction("object_id", (string? n) => ObjectId(n, null));
 		c.CreateFunction("object_id", (string? n, string? t) => ObjectId(n, t));
-		c.CreateFunction("object_name", (long? id) => Sc("SELECT name FROM __sys_objects WHERE object_id = @p0", id));
-		c.CreateFunction("schema_name", (long? id) => Sc("SELECT name FROM __sys_schemas WHERE schema_id = @p0", id));
-		c.CreateFunction("objectproperty", (long? id, string? p) => Sc("SELECT type FROM __sys_objects WHERE object_id = @p0", id) is string t
+		c.CreateFunction("object_name", (long? id) => Scalar("SELECT name FROM __sys_objects WHERE object_id = @p0", id));
+		c.CreateFunction("schema_name", (long? id) => Scalar("SELECT name FROM __sys_schemas WHERE schema_id = @p0", id));
+		c.CreateFunction("objectproperty", (long? id, string? p) => Scalar("SELECT type FROM __sys_objects WHERE object_id = @p0", id) is string t
 			&& Props.TryGetValue(p ?? "", out string? ts) ? (ts.Split(' ').Contains(t) ? 1 : 0) : (int?)null);
 		c.CreateFunction("__todate", (object? v) => v is string s ? (ParseDate(s) ?? throw Udf(DateError())).ToString(Iso, Inv) : v);
 		c.CreateFunction("__filesize", (long k) => new FileInfo(_engine.FileOf(Database) + (k == 1 ? "-wal" : "")) is { Exists: true } f ? (int)((f.Length + 8191) / 8192) : 0);
@@ -101,17 +101,17 @@ public sealed partial class Session
 	private long? ObjectId(string? n, string? type) => n is null ? null
 		: Obj(Resolve(n)) is { } x && (type is null || x.Type.Equals(type.Trim(), Ci)) ? x.Id : null;
 
-	private O? Obj((string Schema, string Name) n) => Rows("SELECT object_id, type, sqlname, parent_object_id FROM __sys_objects o JOIN __sys_schemas s USING (schema_id) WHERE s.name = @p0 AND o.name = @p1",
-		n.Schema, n.Name).Select(r => new O((long)r[0]!, (string)r[1]!, r[2] as string, (long)r[3]!)).FirstOrDefault();
+	private SysObject? Obj((string Schema, string Name) n) => Rows("SELECT object_id, type, sqlname, parent_object_id FROM __sys_objects o JOIN __sys_schemas s USING (schema_id) WHERE s.name = @p0 AND o.name = @p1",
+		n.Schema, n.Name).Select(r => new SysObject((long)r[0]!, (string)r[1]!, r[2] as string, (long)r[3]!)).FirstOrDefault();
 
-	private O? Table(string n) => Obj(Resolve(n)) is { Type: "U" } o ? o : null;
+	private SysObject? Table(string n) => Obj(Resolve(n)) is { Type: "U" } o ? o : null;
 
-	private O TableOr(string n, int error) => Table(n) ?? throw new SqlServerError(error, $"Cannot find the object \"{n}\" because it does not exist or you do not have permissions.");
+	private SysObject TableOr(string n, int error) => Table(n) ?? throw new SqlServerError(error, $"Cannot find the object \"{n}\" because it does not exist or you do not have permissions.");
 
-	private Ix? Index(long table, string name) => Rows("SELECT sqlname, sql, is_disabled, is_primary_key, is_unique_constraint FROM __sys_indexes WHERE object_id = @p0 AND name = @p1", table, name)
-		.Select(r => new Ix(r[0] as string, r[1] as string, (long)r[2]! != 0, (long)r[3]! != 0, (long)r[4]! != 0)).FirstOrDefault();
+	private SysIndex? Index(long table, string name) => Rows("SELECT sqlname, sql, is_disabled, is_primary_key, is_unique_constraint FROM __sys_indexes WHERE object_id = @p0 AND name = @p1", table, name)
+		.Select(r => new SysIndex(r[0] as string, r[1] as string, (long)r[2]! != 0, (long)r[3]! != 0, (long)r[4]! != 0)).FirstOrDefault();
 
-	private long? SchemaId(string name) => Sc("SELECT schema_id FROM __sys_schemas WHERE name = @p0", name) as long?;
+	private long? SchemaId(string name) => Scalar("SELECT schema_id FROM __sys_schemas WHERE name = @p0", name) as long?;
 
 	private static SqlServerError Syntax(string near) => new(102, $"Incorrect syntax near '{near}'.");
 
@@ -119,29 +119,29 @@ public sealed partial class Session
 	{
 		long sid = SchemaId(schema) ?? throw new SqlServerError(2760, $"The specified schema name \"{schema}\" either does not exist or you do not have permission to use it.");
 		_ = Obj((schema, name)) is null ? 0 : throw new SqlServerError(2714, $"There is already an object named '{name}' in the database.");
-		X("INSERT INTO __sys_objects (name, schema_id, parent_object_id, type, sqlname, definition, extra, create_date, modify_date) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p7)",
+		NonQuery("INSERT INTO __sys_objects (name, schema_id, parent_object_id, type, sqlname, definition, extra, create_date, modify_date) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p7)",
 			name, sid, parent, type, sqlName, def, extra, DateTime.Now.ToString(Iso, Inv));
-		return (long)Sc("SELECT last_insert_rowid()")!;
+		return (long)Scalar("SELECT last_insert_rowid()")!;
 	}
 
 	/// <summary>Removes an object from the catalogue with its constraints, triggers, indexes, identity and properties.</summary>
-	private void DropObj(long id) => X("DELETE FROM __sys_extprops WHERE class = 1 AND major_id IN (SELECT object_id FROM __sys_objects WHERE @p0 IN (object_id, parent_object_id)); "
+	private void DropObj(long id) => NonQuery("DELETE FROM __sys_extprops WHERE class = 1 AND major_id IN (SELECT object_id FROM __sys_objects WHERE @p0 IN (object_id, parent_object_id)); "
 		+ "DELETE FROM __sys_indexes WHERE object_id = @p0; DELETE FROM __sys_identity WHERE object_id = @p0; DELETE FROM __sys_objects WHERE @p0 IN (object_id, parent_object_id)", id);
 
 	/// <summary>Triggers that store a table's date columns normalised (strings read in the session's date order).</summary>
 	private void SyncDates(string sq, bool create = true)
 	{
-		Rows("SELECT name FROM sqlite_master WHERE type = 'trigger' AND tbl_name = @p0 AND name GLOB '__dt*'", sq).ForEach(r => X($"DROP TRIGGER {Q((string)r[0]!)}"));
-		List<string> dc = [.. ColumnsOf(sq).Where(c => IsDate(c.Decl)).Select(c => Q(c.Name))];
+		Rows("SELECT name FROM sqlite_master WHERE type = 'trigger' AND tbl_name = @p0 AND name GLOB '__dt*'", sq).ForEach(r => NonQuery($"DROP TRIGGER {QuoteIdentifier((string)r[0]!)}"));
+		List<string> dc = [.. ColumnsOf(sq).Where(c => IsDate(c.Decl)).Select(c => QuoteIdentifier(c.Name))];
 		if (create && dc.Count > 0)
 		{
-			string body = $"ON {Q(sq)} BEGIN UPDATE {Q(sq)} SET {string.Join(", ", dc.Select(c => $"{c} = __todate(NEW.{c})"))} WHERE rowid = NEW.rowid; END";
-			X($"CREATE TRIGGER {Q("__dti_" + sq)} AFTER INSERT {body}; CREATE TRIGGER {Q("__dtu_" + sq)} AFTER UPDATE OF {string.Join(", ", dc)} {body}");
+			string body = $"ON {QuoteIdentifier(sq)} BEGIN UPDATE {QuoteIdentifier(sq)} SET {string.Join(", ", dc.Select(c => $"{c} = __todate(NEW.{c})"))} WHERE rowid = NEW.rowid; END";
+			NonQuery($"CREATE TRIGGER {QuoteIdentifier("__dti_" + sq)} AFTER INSERT {body}; CREATE TRIGGER {QuoteIdentifier("__dtu_" + sq)} AFTER UPDATE OF {string.Join(", ", dc)} {body}");
 		}
 	}
 
-	private static string Def(Col c) => c.Ident ? $"{Q(c.Name)} INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT"
-		: $"{Q(c.Name)} {c.Decl}{(c.NotNull ? " NOT NULL" : "")}{(c.Dflt is null ? "" : " DEFAULT " + c.Dflt)} {c.Extra}{(IsText(c.Decl) || c.Decl.StartsWith("uniqueidentifier", Ci) ? " COLLATE NOCASE" : "")}";
+	private static string Def(Col c) => c.Ident ? $"{QuoteIdentifier(c.Name)} INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT"
+		: $"{QuoteIdentifier(c.Name)} {c.Decl}{(c.NotNull ? " NOT NULL" : "")}{(c.Dflt is null ? "" : " DEFAULT " + c.Dflt)} {c.Extra}{(IsText(c.Decl) || c.Decl.StartsWith("uniqueidentifier", Ci) ? " COLLATE NOCASE" : "")}";
 
 	/// <summary>A T-SQL column definition; its key, foreign-key and named default constraints go to cons.</summary>
 	private Col ColDef(string e, List<string> cons, out long seed)
@@ -172,8 +172,8 @@ public sealed partial class Session
 
 		const string Key = @"(?:\bCONSTRAINT\s+(" + N + @")\s+)?\b(PRIMARY\s+KEY|UNIQUE)(?:\s+(NONCLUSTERED|CLUSTERED))?";
 		const string Fk = @"(?:\bCONSTRAINT\s+(" + N + @")\s+)?(?:FOREIGN\s+KEY\s+)?\bREFERENCES\s+(" + N + @"\s*(?:\([^)]*\))?(?:\s+ON\s+(?:DELETE|UPDATE)\s+(?:NO\s+ACTION|CASCADE|SET\s+NULL|SET\s+DEFAULT))*)";
-		cons.AddRange(Regex.Matches(r, Key, I).Select(k => $"{(k.Groups[1].Success ? "CONSTRAINT " + k.Groups[1].Value : "")} {k.Groups[2].Value} {k.Groups[3].Value} ({Q(name)})"));
-		cons.AddRange(Regex.Matches(r, Fk, I).Select(k => $"{(k.Groups[1].Success ? "CONSTRAINT " + k.Groups[1].Value : "")} FOREIGN KEY ({Q(name)}) REFERENCES {k.Groups[2].Value}"));
+		cons.AddRange(Regex.Matches(r, Key, I).Select(k => $"{(k.Groups[1].Success ? "CONSTRAINT " + k.Groups[1].Value : "")} {k.Groups[2].Value} {k.Groups[3].Value} ({QuoteIdentifier(name)})"));
+		cons.AddRange(Regex.Matches(r, Fk, I).Select(k => $"{(k.Groups[1].Success ? "CONSTRAINT " + k.Groups[1].Value : "")} FOREIGN KEY ({QuoteIdentifier(name)}) REFERENCES {k.Groups[2].Value}"));
 		r = Regex.Replace(Regex.Replace(r, Key, "", I), Fk, "", I);
 		string? dflt = null;
 		Match d = Regex.Match(r, @"(?:\bCONSTRAINT\s+(" + N + @")\s+)?\bDEFAULT\s+", I);
@@ -182,7 +182,7 @@ public sealed partial class Session
 			int s = d.Index + d.Length, en = r[s] == '(' ? Close(r, s) + 1 : s + Regex.Match(r[s..], @"^(?:N?'(?:[^']|'')*'|[-+]?[\w.]+(?:\s*\(\s*\))?)").Length;
 			dflt = Sql(r[s..en]).Trim();
 			dflt = dflt.StartsWith('(') ? dflt : "(" + dflt + ")";
-			cons.AddRange(d.Groups[1].Success ? [$"CONSTRAINT {d.Groups[1].Value} DEFAULT {dflt} FOR {Q(name)}"] : []);
+			cons.AddRange(d.Groups[1].Success ? [$"CONSTRAINT {d.Groups[1].Value} DEFAULT {dflt} FOR {QuoteIdentifier(name)}"] : []);
 			r = r[..d.Index] + r[en..];
 		}
 
@@ -213,7 +213,7 @@ public sealed partial class Session
 		}
 
 		long id = AddObj(sc, nm, "U", 0, sq);
-		X($"CREATE TABLE {Q(sq)} ({string.Join(", ", cols.Select(Def))})");
+		NonQuery($"CREATE TABLE {QuoteIdentifier(sq)} ({string.Join(", ", cols.Select(Def))})");
 		Created(id, sq, cols, seed);
 		cons.ForEach(e => Constraint(e, id, sc, nm, sq));
 	}
@@ -223,7 +223,7 @@ public sealed partial class Session
 	{
 		foreach (Col c in cols.Where(c => c.Ident))
 		{
-			X("INSERT INTO __sys_identity VALUES (@p0, @p1, @p2, @p3)", id, c.Name, c.Decl, seed);
+			NonQuery("INSERT INTO __sys_identity VALUES (@p0, @p1, @p2, @p3)", id, c.Name, c.Decl, seed);
 			Reseed(sq, seed);
 		}
 
@@ -233,9 +233,9 @@ public sealed partial class Session
 
 	private void Reseed(string sq, long seed)
 	{
-		if (Sc("SELECT 1 FROM sqlite_master WHERE name = 'sqlite_sequence'") is not null)
+		if (Scalar("SELECT 1 FROM sqlite_master WHERE name = 'sqlite_sequence'") is not null)
 		{
-			X("DELETE FROM sqlite_sequence WHERE name = @p0; INSERT INTO sqlite_sequence (name, seq) SELECT @p0, @p1 WHERE @p1 <> 0", sq, seed - 1);
+			NonQuery("DELETE FROM sqlite_sequence WHERE name = @p0; INSERT INTO sqlite_sequence (name, seq) SELECT @p0, @p1 WHERE @p1 <> 0", sq, seed - 1);
 		}
 	}
 
@@ -248,14 +248,14 @@ public sealed partial class Session
 			: $"{k switch { "PR" => "PK", "UN" => "UQ", "FO" => "FK", "CH" => "CK", _ => "DF" }}__{nm}__{Guid.NewGuid().ToString("N")[..16].ToUpperInvariant()}";
 		if (k is "PR" or "UN")
 		{
-			bool pk = k == "PR", cl = m.Groups[3].Success ? m.Groups[3].Value.Equals("CLUSTERED", Ci) : pk && Sc("SELECT 1 FROM __sys_indexes WHERE object_id = @p0 AND index_id = 1", tid) is null;
-			_ = pk && Sc("SELECT 1 FROM __sys_indexes WHERE object_id = @p0 AND is_primary_key", tid) is not null ? throw new SqlServerError(1779, $"Table '{nm}' already has a primary key defined on it.") : 0;
+			bool pk = k == "PR", cl = m.Groups[3].Success ? m.Groups[3].Value.Equals("CLUSTERED", Ci) : pk && Scalar("SELECT 1 FROM __sys_indexes WHERE object_id = @p0 AND index_id = 1", tid) is null;
+			_ = pk && Scalar("SELECT 1 FROM __sys_indexes WHERE object_id = @p0 AND is_primary_key", tid) is not null ? throw new SqlServerError(1779, $"Table '{nm}' already has a primary key defined on it.") : 0;
 			string cols = r[1..Close(r, 0)];
 			AddObj(sc, name, pk ? "PK" : "UQ", tid);
 
 			// A primary key on the identity column alone is SQLite's INTEGER PRIMARY KEY: no index of its own.
-			bool rowid = pk && Unq(Regex.Replace(cols.Trim(), @"\s+(ASC|DESC)$", "", I)).Equals(Sc("SELECT col FROM __sys_identity WHERE object_id = @p0", tid) as string, Ci);
-			AddIndex(tid, nm, name, cl, true, pk, rowid ? null : $"ON {Q(sq)} ({Sql(cols)})", sq);
+			bool rowid = pk && Unq(Regex.Replace(cols.Trim(), @"\s+(ASC|DESC)$", "", I)).Equals(Scalar("SELECT col FROM __sys_identity WHERE object_id = @p0", tid) as string, Ci);
+			AddIndex(tid, nm, name, cl, true, pk, rowid ? null : $"ON {QuoteIdentifier(sq)} ({Sql(cols)})", sq);
 		}
 		else
 		{
@@ -269,27 +269,27 @@ public sealed partial class Session
 	private void AddIndex(long tid, string table, string name, bool clustered, bool unique, bool pk, string? on, string sq, bool constraint = true)
 	{
 		_ = Index(tid, name) is null ? 0 : throw new SqlServerError(1913, $"The operation failed because an index or statistics with name '{name}' already exists on table '{table}'.");
-		_ = !clustered || Sc("SELECT 1 FROM __sys_indexes WHERE object_id = @p0 AND index_id = 1", tid) is null ? 0
+		_ = !clustered || Scalar("SELECT 1 FROM __sys_indexes WHERE object_id = @p0 AND index_id = 1", tid) is null ? 0
 			: throw new SqlServerError(1902, $"Cannot create more than one clustered index on table '{table}'. Drop the existing clustered index before creating another.");
-		string? idx = on is null ? null : sq + "." + name, sql = on is null ? null : $"CREATE {(unique ? "UNIQUE " : "")}INDEX {Q(idx!)} {on}";
+		string? idx = on is null ? null : sq + "." + name, sql = on is null ? null : $"CREATE {(unique ? "UNIQUE " : "")}INDEX {QuoteIdentifier(idx!)} {on}";
 		if (sql is not null)
 		{
-			X(sql);
+			NonQuery(sql);
 		}
 
-		X("DELETE FROM __sys_indexes WHERE object_id = @p0 AND index_id = 0 AND @p1", tid, clustered);
-		X("INSERT INTO __sys_indexes SELECT @p0, @p1, CASE WHEN @p2 THEN 1 ELSE max(ifnull(max(index_id), 1) + 1, 2) END, @p3, @p4, @p5, @p6, 0, @p7, @p8 FROM __sys_indexes WHERE object_id = @p0",
+		NonQuery("DELETE FROM __sys_indexes WHERE object_id = @p0 AND index_id = 0 AND @p1", tid, clustered);
+		NonQuery("INSERT INTO __sys_indexes SELECT @p0, @p1, CASE WHEN @p2 THEN 1 ELSE max(ifnull(max(index_id), 1) + 1, 2) END, @p3, @p4, @p5, @p6, 0, @p7, @p8 FROM __sys_indexes WHERE object_id = @p0",
 			tid, name, clustered, clustered ? "CLUSTERED" : "NONCLUSTERED", unique, pk && constraint, !pk && constraint, idx, sql);
 	}
 
 	/// <summary>The index_id 0 row (HEAP) of a table without a clustered index, as on SQL Server.</summary>
-	private void Heap(long tid) => X("INSERT INTO __sys_indexes SELECT @p0, NULL, 0, 'HEAP', 0, 0, 0, 0, NULL, NULL WHERE NOT EXISTS (SELECT 1 FROM __sys_indexes WHERE object_id = @p0 AND index_id < 2)", tid);
+	private void Heap(long tid) => NonQuery("INSERT INTO __sys_indexes SELECT @p0, NULL, 0, 'HEAP', 0, 0, 0, 0, NULL, NULL WHERE NOT EXISTS (SELECT 1 FROM __sys_indexes WHERE object_id = @p0 AND index_id < 2)", tid);
 
 	private void CreateIndex(string s)
 	{
 		Match m = Regex.Match(s, @"^CREATE\s+(UNIQUE\s+)?(?:(NONCLUSTERED|CLUSTERED)\s+)?INDEX\s+(" + N + @")\s+ON\s+(" + N + @")\s*\(([^)]*)\)", I);
-		O t = m.Success ? TableOr(m.Groups[4].Value, 1088) : throw Syntax("INDEX");
-		AddIndex(t.Id, Resolve(m.Groups[4].Value).Name, Unq(m.Groups[3].Value), m.Groups[2].Value.Equals("CLUSTERED", Ci), m.Groups[1].Success, false, $"ON {Q(t.Sql!)} ({Sql(m.Groups[5].Value)})", t.Sql!, false);
+		SysObject t = m.Success ? TableOr(m.Groups[4].Value, 1088) : throw Syntax("INDEX");
+		AddIndex(t.Id, Resolve(m.Groups[4].Value).Name, Unq(m.Groups[3].Value), m.Groups[2].Value.Equals("CLUSTERED", Ci), m.Groups[1].Success, false, $"ON {QuoteIdentifier(t.Sql!)} ({Sql(m.Groups[5].Value)})", t.Sql!, false);
 	}
 
 	private void DropIndex(string s)
@@ -297,7 +297,7 @@ public sealed partial class Session
 		Match m = Regex.Match(s, @"^DROP\s+INDEX\s+(IF\s+EXISTS\s+)?(" + N + @")(?:\s+ON\s+(" + N + "))?", I);
 		List<string> p = RawParts(m.Groups[2].Value);
 		string table = m.Groups[3].Success ? m.Groups[3].Value : string.Join(".", p[..^1]), name = Unq(p[^1]), what = $"{Resolve(table).Name}.{name}";
-		O? t = Table(table);
+		SysObject? t = Table(table);
 		if ((t is null ? null : Index(t.Id, name)) is not { } ix)
 		{
 			_ = m.Groups[1].Success ? 0 : throw new SqlServerError(3701, $"Cannot drop the index '{what}', because it does not exist or you do not have permission.");
@@ -308,14 +308,14 @@ public sealed partial class Session
 		DropIdx(t!.Id, name, ix);
 	}
 
-	private void DropIdx(long tid, string name, Ix ix)
+	private void DropIdx(long tid, string name, SysIndex ix)
 	{
 		if (!ix.Disabled && ix.SqlName is not null)
 		{
-			X($"DROP INDEX IF EXISTS {Q(ix.SqlName)}");
+			NonQuery($"DROP INDEX IF EXISTS {QuoteIdentifier(ix.SqlName)}");
 		}
 
-		X("DELETE FROM __sys_indexes WHERE object_id = @p0 AND name = @p1", tid, name);
+		NonQuery("DELETE FROM __sys_indexes WHERE object_id = @p0 AND name = @p1", tid, name);
 		Heap(tid);
 	}
 
@@ -323,30 +323,30 @@ public sealed partial class Session
 	private void AlterIndex(string s)
 	{
 		Match m = Regex.Match(s, @"^ALTER\s+INDEX\s+(" + N + @")\s+ON\s+(" + N + @")\s+(\w+)", I);
-		O t = m.Success ? TableOr(m.Groups[2].Value, 1088) : throw Syntax("INDEX");
+		SysObject t = m.Success ? TableOr(m.Groups[2].Value, 1088) : throw Syntax("INDEX");
 		string name = Unq(m.Groups[1].Value), op = m.Groups[3].Value.ToUpperInvariant();
 		List<string> names = [.. Rows("SELECT name FROM __sys_indexes WHERE object_id = @p0 AND (name = @p1 OR @p1 = 'ALL')", t.Id, name).Select(r => (string)r[0]!)];
 		_ = names.Count > 0 ? 0 : throw new SqlServerError(1088, $"Cannot find index '{name}' on table '{m.Groups[2].Value}'.");
 		foreach (string n in names)
 		{
-			Ix ix = Index(t.Id, n)!;
+			SysIndex ix = Index(t.Id, n)!;
 			if (op == "DISABLE" && !ix.Disabled && ix.SqlName is not null)
 			{
-				X($"DROP INDEX IF EXISTS {Q(ix.SqlName)}");
+				NonQuery($"DROP INDEX IF EXISTS {QuoteIdentifier(ix.SqlName)}");
 			}
 			else if (op == "REBUILD" && ix.Sql is not null)
 			{
-				X(ix.Disabled ? ix.Sql : $"REINDEX {Q(ix.SqlName!)}");
+				NonQuery(ix.Disabled ? ix.Sql : $"REINDEX {QuoteIdentifier(ix.SqlName!)}");
 			}
 
-			X("UPDATE __sys_indexes SET is_disabled = @p2 WHERE object_id = @p0 AND name = @p1", t.Id, n, op == "DISABLE" || (op != "REBUILD" && ix.Disabled));
+			NonQuery("UPDATE __sys_indexes SET is_disabled = @p2 WHERE object_id = @p0 AND name = @p1", t.Id, n, op == "DISABLE" || (op != "REBUILD" && ix.Disabled));
 		}
 	}
 
 	private void AlterTable(string s)
 	{
 		Match m = Regex.Match(s, @"^ALTER\s+TABLE\s+(" + N + @")\s+(?:WITH\s+(?:NO)?CHECK\s+)?(\w+)\b\s*(.*)$", I);
-		O o = m.Success ? TableOr(m.Groups[1].Value, 4902) : throw Syntax("TABLE");
+		SysObject o = m.Success ? TableOr(m.Groups[1].Value, 4902) : throw Syntax("TABLE");
 		(string sc, string nm) = Resolve(m.Groups[1].Value);
 		string sq = o.Sql!, r = m.Groups[3].Value, op = m.Groups[2].Value.ToUpperInvariant();
 		if (op == "ADD" && Regex.IsMatch(r, @"^(CONSTRAINT|PRIMARY|UNIQUE|FOREIGN|CHECK|DEFAULT)\b", I))
@@ -363,7 +363,7 @@ public sealed partial class Session
 					: throw new SqlServerError(2705, $"Column names in each table must be unique. Column name '{c.Name}' in table '{nm}' is specified more than once.");
 				try
 				{
-					X($"ALTER TABLE {Q(sq)} ADD COLUMN {Def(c)}");
+					NonQuery($"ALTER TABLE {QuoteIdentifier(sq)} ADD COLUMN {Def(c)}");
 				}
 				catch (SqliteException ex) when (!c.Ident && Regex.IsMatch(ex.Message, "non-constant default|NOT NULL"))
 				{
@@ -383,8 +383,8 @@ public sealed partial class Session
 				if (d.Groups[1].Value.Equals("COLUMN", Ci) && ColumnsOf(sq).Any(c => c.Name.Equals(n, Ci)))
 				{
 					SyncDates(sq, false);
-					X($"ALTER TABLE {Q(sq)} DROP COLUMN {Q(n)}");
-					X("DELETE FROM __sys_extprops WHERE class = 1 AND major_id = @p0 AND col = @p1", o.Id, n);
+					NonQuery($"ALTER TABLE {QuoteIdentifier(sq)} DROP COLUMN {QuoteIdentifier(n)}");
+					NonQuery("DELETE FROM __sys_extprops WHERE class = 1 AND major_id = @p0 AND col = @p1", o.Id, n);
 					SyncDates(sq);
 				}
 				else if (!d.Groups[1].Value.Equals("COLUMN", Ci) && Obj((sc, n)) is { } k && k.Parent == o.Id)
@@ -394,7 +394,7 @@ public sealed partial class Session
 						DropIdx(o.Id, n, ix);
 					}
 
-					X("DELETE FROM __sys_objects WHERE object_id = @p0", k.Id);
+					NonQuery("DELETE FROM __sys_objects WHERE object_id = @p0", k.Id);
 				}
 				else if (!d.Groups[2].Success)
 				{
@@ -415,7 +415,7 @@ public sealed partial class Session
 		}
 		else if (op == "REBUILD")
 		{
-			X($"REINDEX {Q(sq)}");
+			NonQuery($"REINDEX {QuoteIdentifier(sq)}");
 		}
 		else if (op is not ("NOCHECK" or "CHECK" or "ENABLE" or "DISABLE" or "SET"))
 		{
@@ -424,18 +424,18 @@ public sealed partial class Session
 	}
 
 	/// <summary>Rebuilds a table with edited columns (SQLite has no ALTER COLUMN), keeping rows, indexes and identity.</summary>
-	private void Rebuild(O o, string sc, string nm, Action<List<Col>> edit)
+	private void Rebuild(SysObject o, string sc, string nm, Action<List<Col>> edit)
 	{
 		string sq = o.Sql!, tmp = "__rebuild_" + sq;
 		List<Col> cols = ColumnsOf(sq);
-		string keep = string.Join(", ", cols.Select(c => Q(c.Name)));
+		string keep = string.Join(", ", cols.Select(c => QuoteIdentifier(c.Name)));
 		edit(cols);
 		List<object?[]> idx = Rows("SELECT sql FROM sqlite_master WHERE type = 'index' AND tbl_name = @p0 AND sql IS NOT NULL", sq);
-		object? seq = Sc("SELECT 1 FROM sqlite_master WHERE name = 'sqlite_sequence'") is null ? null : Sc("SELECT seq FROM sqlite_sequence WHERE name = @p0", sq);
-		X($"CREATE TABLE {Q(tmp)} ({string.Join(", ", cols.Select(Def))})");
+		object? seq = Scalar("SELECT 1 FROM sqlite_master WHERE name = 'sqlite_sequence'") is null ? null : Scalar("SELECT seq FROM sqlite_sequence WHERE name = @p0", sq);
+		NonQuery($"CREATE TABLE {QuoteIdentifier(tmp)} ({string.Join(", ", cols.Select(Def))})");
 		try
 		{
-			X($"INSERT INTO {Q(tmp)} ({keep}) SELECT {keep} FROM {Q(sq)}");
+			NonQuery($"INSERT INTO {QuoteIdentifier(tmp)} ({keep}) SELECT {keep} FROM {QuoteIdentifier(sq)}");
 		}
 		catch (SqliteException ex) when (Regex.Match(ex.Message, @"NOT NULL constraint failed: [^.]*\.(\w+)") is { Success: true } g)
 		{
@@ -443,9 +443,9 @@ public sealed partial class Session
 		}
 
 		// legacy_alter_table: views that name the table are left as they are while it is swapped.
-		X($"DROP TABLE {Q(sq)}; PRAGMA legacy_alter_table = ON; ALTER TABLE {Q(tmp)} RENAME TO {Q(sq)}; PRAGMA legacy_alter_table = OFF");
-		idx.ForEach(r => X((string)r[0]!));
-		X(seq is null ? "SELECT 0" : "UPDATE sqlite_sequence SET seq = max(seq, @p1) WHERE name = @p0", sq, seq);
+		NonQuery($"DROP TABLE {QuoteIdentifier(sq)}; PRAGMA legacy_alter_table = ON; ALTER TABLE {QuoteIdentifier(tmp)} RENAME TO {QuoteIdentifier(sq)}; PRAGMA legacy_alter_table = OFF");
+		idx.ForEach(r => NonQuery((string)r[0]!));
+		NonQuery(seq is null ? "SELECT 0" : "UPDATE sqlite_sequence SET seq = max(seq, @p1) WHERE name = @p0", sq, seq);
 		SyncDates(sq);
 	}
 
@@ -456,16 +456,16 @@ public sealed partial class Session
 		(string sc, string nm) = Resolve(m.Groups[2].Value);
 		string sq = SqlName(sc, nm);
 		List<Col> cols = [];
-		foreach (D d in Describe(sel))
+		foreach (ResultColumn d in Describe(sel))
 		{
 			Col? b = d.Table is null ? null : ColumnsOf(d.Table).FirstOrDefault(c => c.Name.Equals(d.Col, Ci));
 			cols.Add(b is null ? new Col(d.Name, d.Decl ?? "") : b with { Name = d.Name, Dflt = null, Ident = b.Ident && !cols.Any(c => c.Ident) });
 		}
 
 		long id = AddObj(sc, nm, "U", 0, sq);
-		X($"CREATE TABLE {Q(sq)} ({string.Join(", ", cols.Select(Def))})");
+		NonQuery($"CREATE TABLE {QuoteIdentifier(sq)} ({string.Join(", ", cols.Select(Def))})");
 		Created(id, sq, cols, 1);
-		using SqliteCommand cmd = UserCmd($"INSERT INTO {Q(sq)} ({string.Join(", ", cols.Select(c => Q(c.Name)))}) {sel}");
+		using SqliteCommand cmd = UserCmd($"INSERT INTO {QuoteIdentifier(sq)} ({string.Join(", ", cols.Select(c => QuoteIdentifier(c.Name)))}) {sel}");
 		int n = cmd.ExecuteNonQuery();
 		return new(null, _noCount ? null : n);
 	}
@@ -483,7 +483,7 @@ public sealed partial class Session
 			"FUNCTION" => Regex.IsMatch(rest, @"\bRETURNS\s+TABLE\b", I) ? "IF" : Regex.IsMatch(rest, @"\bRETURNS\s+@\w+\s+TABLE\b", I) ? "TF" : "FN",
 			_ => "P",
 		};
-		O? o = Obj((sc, nm));
+		SysObject? o = Obj((sc, nm));
 		_ = op != "ALTER" || o is not null ? 0 : throw new SqlServerError(208, $"Invalid object name '{m.Groups[3].Value}'.");
 		_ = op != "CREATE" || o is null ? 0 : throw new SqlServerError(2714, $"There is already an object named '{nm}' in the database.");
 		Match on = Regex.Match(rest, @"^\s*ON\s+(" + N + ")", I);
@@ -493,8 +493,8 @@ public sealed partial class Session
 		{
 			// Views are also made in SQLite so that they can be selected from.
 			Match v = Regex.Match(rest, @"^\s*(\([^)]*\))?\s*(?:WITH\s+\w+(?:\s*,\s*\w+)*\s+)?AS\s+(.*)$", I);
-			X($"DROP VIEW IF EXISTS {Q(sq)}");
-			X($"CREATE VIEW {Q(sq)} {Sql(v.Groups[1].Value)} AS {Sql(v.Groups[2].Value).Trim().TrimEnd(';')}");
+			NonQuery($"DROP VIEW IF EXISTS {QuoteIdentifier(sq)}");
+			NonQuery($"CREATE VIEW {QuoteIdentifier(sq)} {Sql(v.Groups[1].Value)} AS {Sql(v.Groups[2].Value).Trim().TrimEnd(';')}");
 		}
 
 		if (o is null)
@@ -503,7 +503,7 @@ public sealed partial class Session
 		}
 		else
 		{
-			X("UPDATE __sys_objects SET definition = @p1, type = @p2, parent_object_id = @p3, modify_date = @p4 WHERE object_id = @p0", o.Id, text.Trim(), type, parent, DateTime.Now.ToString(Iso, Inv));
+			NonQuery("UPDATE __sys_objects SET definition = @p1, type = @p2, parent_object_id = @p3, modify_date = @p4 WHERE object_id = @p0", o.Id, text.Trim(), type, parent, DateTime.Now.ToString(Iso, Inv));
 		}
 	}
 
@@ -527,21 +527,21 @@ public sealed partial class Session
 		{
 			(string sc, string nm) = Resolve(n);
 			long? sid = k == "SCHEMA" ? SchemaId(nm) : null;
-			O? o = k == "SCHEMA" ? null : Obj((sc, nm)) is { } x && types.Contains(x.Type) ? x : null;
+			SysObject? o = k == "SCHEMA" ? null : Obj((sc, nm)) is { } x && types.Contains(x.Type) ? x : null;
 			if (o is null && sid is null)
 			{
 				_ = m.Groups[2].Success ? 0 : throw new SqlServerError(3701, $"Cannot drop the {(k == "PROC" ? "procedure" : k.ToLowerInvariant())} '{string.Join(".", RawParts(n).Select(Unq))}', because it does not exist or you do not have permission.");
 			}
 			else if (sid is { } id)
 			{
-				_ = id > 4 && Sc("SELECT name FROM __sys_objects WHERE schema_id = @p0", id) is null ? 0
-					: throw new SqlServerError(3729, $"Cannot drop schema '{nm}' because it is being referenced by object '{Sc("SELECT name FROM __sys_objects WHERE schema_id = @p0", id) ?? nm}'.");
-				X("DELETE FROM __sys_schemas WHERE schema_id = @p0", id);
+				_ = id > 4 && Scalar("SELECT name FROM __sys_objects WHERE schema_id = @p0", id) is null ? 0
+					: throw new SqlServerError(3729, $"Cannot drop schema '{nm}' because it is being referenced by object '{Scalar("SELECT name FROM __sys_objects WHERE schema_id = @p0", id) ?? nm}'.");
+				NonQuery("DELETE FROM __sys_schemas WHERE schema_id = @p0", id);
 				_schemas = null;
 			}
 			else
 			{
-				X(o!.Type switch { "U" => $"DROP TABLE {Q(o.Sql!)}", "V" => $"DROP VIEW IF EXISTS {Q(o.Sql!)}", _ => "SELECT 0" });
+				NonQuery(o!.Type switch { "U" => $"DROP TABLE {QuoteIdentifier(o.Sql!)}", "V" => $"DROP VIEW IF EXISTS {QuoteIdentifier(o.Sql!)}", _ => "SELECT 0" });
 				DropObj(o.Id);
 			}
 		}
@@ -552,15 +552,15 @@ public sealed partial class Session
 		Match m = Regex.Match(s, @"^CREATE\s+SCHEMA\s+(" + N + @")(?:\s+AUTHORIZATION\s+(" + N + "))?", I);
 		string n = Unq(m.Groups[1].Value);
 		_ = SchemaId(n) is null ? 0 : throw new SqlServerError(2714, $"There is already an object named '{n}' in the database.");
-		X("INSERT INTO __sys_schemas (name, owner) VALUES (@p0, @p1)", n, m.Groups[2].Success ? Unq(m.Groups[2].Value) : "dbo");
+		NonQuery("INSERT INTO __sys_schemas (name, owner) VALUES (@p0, @p1)", n, m.Groups[2].Success ? Unq(m.Groups[2].Value) : "dbo");
 		_schemas = null;
 	}
 
 	private void Truncate(string s)
 	{
-		O o = TableOr(Regex.Replace(s, @"^TRUNCATE\s+TABLE\s+", "", I), 4701);
-		X($"DELETE FROM {Q(o.Sql!)}");
-		Reseed(o.Sql!, Sc("SELECT seed FROM __sys_identity WHERE object_id = @p0", o.Id) as long? ?? 1);
+		SysObject o = TableOr(Regex.Replace(s, @"^TRUNCATE\s+TABLE\s+", "", I), 4701);
+		NonQuery($"DELETE FROM {QuoteIdentifier(o.Sql!)}");
+		Reseed(o.Sql!, Scalar("SELECT seed FROM __sys_identity WHERE object_id = @p0", o.Id) as long? ?? 1);
 	}
 
 	/// <summary>sp_addextendedproperty / sp_updateextendedproperty / sp_dropextendedproperty, named or positional arguments.</summary>
@@ -581,7 +581,7 @@ public sealed partial class Session
 			(cls, major, target) = (3, SchemaId(s0) ?? throw Bad(s0), s0);
 			if (V("level1name") is { } s1)
 			{
-				O o = Obj((s0, s1)) ?? throw Bad($"{s0}.{s1}");
+				SysObject o = Obj((s0, s1)) ?? throw Bad($"{s0}.{s1}");
 				(cls, major, target) = (1, o.Id, $"{s0}.{s1}");
 				if (V("level2name") is { } s2)
 				{
@@ -593,8 +593,8 @@ public sealed partial class Session
 			}
 		}
 
-		object? row = Sc("SELECT rowid FROM __sys_extprops WHERE class = @p0 AND major_id = @p1 AND col IS @p2 AND name = @p3", cls, major, col, name);
-		X(op == "add" ? row is null ? "INSERT INTO __sys_extprops VALUES (@p0, @p1, @p2, @p3, @p4)" : throw new SqlServerError(15233, $"Property cannot be added. Property '{name}' already exists for '{target}'.")
+		object? row = Scalar("SELECT rowid FROM __sys_extprops WHERE class = @p0 AND major_id = @p1 AND col IS @p2 AND name = @p3", cls, major, col, name);
+		NonQuery(op == "add" ? row is null ? "INSERT INTO __sys_extprops VALUES (@p0, @p1, @p2, @p3, @p4)" : throw new SqlServerError(15233, $"Property cannot be added. Property '{name}' already exists for '{target}'.")
 			: row is null ? throw new SqlServerError(15217, $"Property cannot be updated or deleted. Property '{name}' does not exist for '{target}'.")
 			: op == "update" ? "UPDATE __sys_extprops SET value = @p4 WHERE rowid = @p5" : "DELETE FROM __sys_extprops WHERE rowid = @p5", cls, major, col, name, d.GetValueOrDefault("value"), row);
 	}
@@ -607,21 +607,21 @@ public sealed partial class Session
 		SqlServerError bad = new(15248, $"Either the parameter @objname is ambiguous or the claimed @objtype ({type}) is wrong.");
 		if (type == "COLUMN")
 		{
-			O t = (p.Count > 1 ? Obj(Resolve(p[..^1])) : null) is { Type: "U" } x && ColumnsOf(x.Sql!).Any(c => c.Name.Equals(p[^1], Ci)) ? x : throw bad;
-			X($"ALTER TABLE {Q(t.Sql!)} RENAME COLUMN {Q(p[^1])} TO {Q(nn)}");
-			X("UPDATE __sys_extprops SET col = @p2 WHERE class = 1 AND major_id = @p0 AND col = @p1; UPDATE __sys_identity SET col = @p2 WHERE object_id = @p0 AND col = @p1", t.Id, p[^1], nn);
+			SysObject t = (p.Count > 1 ? Obj(Resolve(p[..^1])) : null) is { Type: "U" } x && ColumnsOf(x.Sql!).Any(c => c.Name.Equals(p[^1], Ci)) ? x : throw bad;
+			NonQuery($"ALTER TABLE {QuoteIdentifier(t.Sql!)} RENAME COLUMN {QuoteIdentifier(p[^1])} TO {QuoteIdentifier(nn)}");
+			NonQuery("UPDATE __sys_extprops SET col = @p2 WHERE class = 1 AND major_id = @p0 AND col = @p1; UPDATE __sys_identity SET col = @p2 WHERE object_id = @p0 AND col = @p1", t.Id, p[^1], nn);
 			return;
 		}
 
 		(string s, string n) = Resolve(p);
-		O o = Obj((s, n)) ?? throw bad;
+		SysObject o = Obj((s, n)) ?? throw bad;
 		_ = Obj((s, nn)) is null ? 0 : throw new SqlServerError(15335, $"Error: The new name '{nn}' is already in use as a {type} name and would cause a duplicate that is not permitted.");
 		if (o.Type == "U")
 		{
-			X($"ALTER TABLE {Q(o.Sql!)} RENAME TO {Q(SqlName(s, nn))}");
+			NonQuery($"ALTER TABLE {QuoteIdentifier(o.Sql!)} RENAME TO {QuoteIdentifier(SqlName(s, nn))}");
 		}
 
-		X("UPDATE __sys_indexes SET name = @p2 WHERE object_id = @p0 AND name = @p1 AND @p3 IN ('PK', 'UQ')", o.Parent, n, nn, o.Type);
-		X("UPDATE __sys_objects SET name = @p1, sqlname = @p2, modify_date = @p3 WHERE object_id = @p0", o.Id, nn, o.Type == "U" ? SqlName(s, nn) : o.Sql, DateTime.Now.ToString(Iso, Inv));
+		NonQuery("UPDATE __sys_indexes SET name = @p2 WHERE object_id = @p0 AND name = @p1 AND @p3 IN ('PK', 'UQ')", o.Parent, n, nn, o.Type);
+		NonQuery("UPDATE __sys_objects SET name = @p1, sqlname = @p2, modify_date = @p3 WHERE object_id = @p0", o.Id, nn, o.Type == "U" ? SqlName(s, nn) : o.Sql, DateTime.Now.ToString(Iso, Inv));
 	}
 }

@@ -161,7 +161,7 @@ public sealed partial class Session : IDisposable
 				// Without KEEP_IDENTITY the identity column gets new values, as on SQL Server.
 				string? ident = _keepIdentity ? null : ColumnsOf(t).FirstOrDefault(c => c.Ident)?.Name;
 				int[] keep = [.. Enumerable.Range(0, columns.Count).Where(i => !columns[i].Equals(ident, Ci))];
-				using SqliteCommand cmd = Cmd($"INSERT INTO {Q(t)} ({string.Join(", ", keep.Select(i => Q(columns[i])))}) VALUES ({string.Join(", ", keep.Select((_, k) => "@p" + k))})",
+				using SqliteCommand cmd = Cmd($"INSERT INTO {QuoteIdentifier(t)} ({string.Join(", ", keep.Select(i => QuoteIdentifier(columns[i])))}) VALUES ({string.Join(", ", keep.Select((_, k) => "@p" + k))})",
 					[.. keep.Select(_ => (object?)null)]);
 				long n = 0;
 				foreach (object?[] row in rows)
@@ -273,19 +273,19 @@ public sealed partial class Session : IDisposable
 		}
 
 		bool own = _tx is null;
-		X(own ? "BEGIN IMMEDIATE" : "SAVEPOINT st");
+		NonQuery(own ? "BEGIN IMMEDIATE" : "SAVEPOINT st");
 		_atomic = true;
 		try
 		{
 			T r = f();
-			X(own ? "COMMIT" : "RELEASE st");
+			NonQuery(own ? "COMMIT" : "RELEASE st");
 			return r;
 		}
 		catch
 		{
 			try
 			{
-				X(own ? "ROLLBACK" : "ROLLBACK TO st; RELEASE st");
+				NonQuery(own ? "ROLLBACK" : "ROLLBACK TO st; RELEASE st");
 			}
 			catch (SqliteException)
 			{
@@ -362,7 +362,7 @@ public sealed partial class Session : IDisposable
 		return cmd;
 	}
 
-	private int X(string sql, params object?[] args)
+	private int NonQuery(string sql, params object?[] args)
 	{
 		using SqliteCommand cmd = Cmd(sql, args);
 		return cmd.ExecuteNonQuery();
@@ -370,18 +370,18 @@ public sealed partial class Session : IDisposable
 
 	private List<object?[]> Rows(string sql, params object?[] args) => Rows(Cmd(sql, args));
 
-	private object? Sc(string sql, params object?[] args) => Rows(sql, args).FirstOrDefault()?[0];
+	private object? Scalar(string sql, params object?[] args) => Rows(sql, args).FirstOrDefault()?[0];
 
-	private sealed record D(string Name, string? Decl, string? Table, string? Col);
+	private sealed record ResultColumn(string Name, string? Decl, string? Table, string? Col);
 
 	/// <summary>Result columns of a statement without running it: names, declared types, base columns.</summary>
-	private List<D> Describe(string sql)
+	private List<ResultColumn> Describe(string sql)
 	{
 		int rc = SQLitePCL.raw.sqlite3_prepare_v2(_cnx.Handle, sql, out SQLitePCL.sqlite3_stmt st);
 		using (st)
 		{
 			return rc != 0 ? throw new SqliteException($"SQLite Error {rc}: '{SQLitePCL.raw.sqlite3_errmsg(_cnx.Handle).utf8_to_string()}'.", rc)
-				: [.. Enumerable.Range(0, SQLitePCL.raw.sqlite3_column_count(st)).Select(i => new D(SQLitePCL.raw.sqlite3_column_name(st, i).utf8_to_string(),
+				: [.. Enumerable.Range(0, SQLitePCL.raw.sqlite3_column_count(st)).Select(i => new ResultColumn(SQLitePCL.raw.sqlite3_column_name(st, i).utf8_to_string(),
 					SQLitePCL.raw.sqlite3_column_decltype(st, i).utf8_to_string(), SQLitePCL.raw.sqlite3_column_table_name(st, i).utf8_to_string(),
 					SQLitePCL.raw.sqlite3_column_origin_name(st, i).utf8_to_string()))];
 		}
@@ -393,7 +393,7 @@ public sealed partial class Session : IDisposable
 		s = Regex.Replace(Regex.Replace(s, @"^DELETE\s+(?!FROM\b)", "DELETE FROM ", RegexOptions.IgnoreCase), @"^INSERT\s+(?!INTO\b)", "INSERT INTO ", RegexOptions.IgnoreCase);
 		string sql = Sql(s);
 		Refresh(sql);
-		List<D> desc = Describe(sql);
+		List<ResultColumn> desc = Describe(sql);
 		if (desc.Count == 0)
 		{
 			using SqliteCommand c = UserCmd(sql);
@@ -539,7 +539,7 @@ public sealed partial class Session : IDisposable
 		}
 	}
 
-	private static string Q(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
+	private static string QuoteIdentifier(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
 	private static string SqlName(string schema, string name) => schema.Equals("dbo", Ci) ? name : schema + "." + name;
 

@@ -147,7 +147,7 @@ public sealed partial class Session
 				break;
 			case ("SAVE", _):
 				string sp = Unq(Regex.Replace(s, @"^SAVE\s+TRAN(SACTION)?\s+", "", I));
-				X(_tx is not null ? $"SAVEPOINT {Q(sp)}" : throw new SqlServerError(628, "Cannot issue SAVE TRANSACTION when there is no active transaction."));
+				NonQuery(_tx is not null ? $"SAVEPOINT {QuoteIdentifier(sp)}" : throw new SqlServerError(628, "Cannot issue SAVE TRANSACTION when there is no active transaction."));
 				_savepoints.Add(sp);
 				break;
 			case ("COMMIT" or "ROLLBACK", _):
@@ -155,7 +155,7 @@ public sealed partial class Session
 				string to = Unq(Regex.Replace(s, @"^\w+(\s+(TRANSACTION|TRAN|WORK)\b)?\s*", "", I));
 				if (w[0] == "ROLLBACK" && _savepoints.Contains(to))
 				{
-					X($"ROLLBACK TO {Q(to)}");
+					NonQuery($"ROLLBACK TO {QuoteIdentifier(to)}");
 				}
 				else if (w[0] == "ROLLBACK")
 				{
@@ -201,8 +201,8 @@ public sealed partial class Session
 	{
 		if (sql.Contains("\"sys.databases\"", Ci))
 		{
-			X("DELETE FROM temp.\"sys.databases\"");
-			_engine.Master("SELECT name, database_id, collation_name, recovery_model_desc FROM __sys_databases").ForEach(r => X("INSERT INTO temp.\"sys.databases\" VALUES (@p0, @p1, @p2, @p3)", r));
+			NonQuery("DELETE FROM temp.\"sys.databases\"");
+			_engine.Master("SELECT name, database_id, collation_name, recovery_model_desc FROM __sys_databases").ForEach(r => NonQuery("INSERT INTO temp.\"sys.databases\" VALUES (@p0, @p1, @p2, @p3)", r));
 		}
 	}
 
@@ -248,10 +248,10 @@ public sealed partial class Session
 				break;
 			case "SHRINKDATABASE" when arg is "" or "0" || arg.Equals(Database, Ci):
 			case "SHRINKFILE" when arg.Equals(Database, Ci) || arg == "1":
-				X("VACUUM");
+				NonQuery("VACUUM");
 				break;
 			case "SHRINKFILE" when arg.Equals(Database + "_log", Ci) || arg == "2":
-				X("PRAGMA wal_checkpoint(TRUNCATE)");
+				NonQuery("PRAGMA wal_checkpoint(TRUNCATE)");
 				break;
 			case "SHRINKDATABASE" or "SHRINKFILE":
 				throw new SqlServerError(8985, $"Could not locate file or database '{arg}' for database '{Database}'.");
@@ -353,7 +353,7 @@ public sealed partial class Session
 	/// <summary>A (multi-part) name: dbo.T → "T", app.T → "app.T", sys.x and INFORMATION_SCHEMA.x → the catalogue views.</summary>
 	private string Name(string text, bool call)
 	{
-		static string Part(string x) => x.Length > 0 && x[0] is '[' or '"' ? Q(Unq(x)) : x;
+		static string Part(string x) => x.Length > 0 && x[0] is '[' or '"' ? QuoteIdentifier(Unq(x)) : x;
 		List<string> raw = RawParts(text), p = [.. raw.Select(Unq)];
 		if (raw.Count == 1)
 		{
@@ -369,9 +369,9 @@ public sealed partial class Session
 			string sq = Sys(sch) ? sch + "." + obj : obj.Equals("sysobjects", Ci) && sch.Equals("dbo", Ci) ? "sys.sysobjects" : SqlName(sch, obj);
 
 			// Another schema's name before a dot may be an alias: taken as a schema only when that table exists.
-			if (Sys(sch) || sch.Equals("dbo", Ci) || Sc("SELECT 1 FROM sqlite_master WHERE name = @p0 UNION ALL SELECT 1 FROM sqlite_temp_master WHERE name = @p0", sq) is not null)
+			if (Sys(sch) || sch.Equals("dbo", Ci) || Scalar("SELECT 1 FROM sqlite_master WHERE name = @p0 UNION ALL SELECT 1 FROM sqlite_temp_master WHERE name = @p0", sq) is not null)
 			{
-				return Q(sq) + string.Concat(raw.Skip(s + 2).Select(x => "." + Part(x)));
+				return QuoteIdentifier(sq) + string.Concat(raw.Skip(s + 2).Select(x => "." + Part(x)));
 			}
 		}
 
